@@ -26,7 +26,6 @@ namespace GameNetcodeStuff
         public bool isClimbingLadder;
         public bool isTypingChat;
         public bool inTerminalMenu;
-        public int currentSuitID;
     }
 }
 
@@ -66,7 +65,6 @@ public class UnlockableSuit : MonoBehaviour
     /// <summary>Puts the unlockable suit of that ID on the player.</summary>
     public static void SwitchSuitForPlayer(PlayerControllerB player, int suitID)
     {
-        player.currentSuitID = suitID;
         ModelReplacementAPI.SuitChanged(player, StartOfRound.Instance.unlockablesList.unlockables[suitID].unlockableName);
     }
 }

@@ -6,7 +6,7 @@ namespace UnityEngine.InputSystem
 {
     public class Keyboard
     {
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
 
         public KeyControl jKey { get; } = new KeyControl();
         public KeyControl kKey { get; } = new KeyControl();

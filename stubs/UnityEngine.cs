@@ -385,8 +385,6 @@ namespace UnityEngine
 
         public static float Angle(Quaternion a, Quaternion b) =>
             2f * (float)Math.Acos(Mathf.Min(Math.Abs(N.Quaternion.Dot(a.n, b.n)), 1f)) * Mathf.Rad2Deg;
-
-        public override string ToString() => eulerAngles.ToString();
     }
 
     /// <summary>Unity's column-vector matrix, kept transposed as System.Numerics' row-vector one.</summary>
@@ -466,7 +464,7 @@ namespace UnityEngine
                 foreach (MonoBehaviour b in order)
                     if (b && b.enabled) b.Send(message);
             Application.RaiseBeforeRender();
-            if (Keyboard.current != null) Keyboard.current.jKey.wasPressedThisFrame = Keyboard.current.kKey.wasPressedThisFrame = false;
+            Keyboard.current.jKey.wasPressedThisFrame = Keyboard.current.kKey.wasPressedThisFrame = false;
         }
     }
 
