@@ -77,9 +77,10 @@ while ((line = Console.ReadLine()) != null)
                 Run(1);
                 break;
             case "walk":
-                for (int i = 0; i < int.Parse(words[2]); i++)
+                float step = Number(words[1]) * Frame;
+                for (int i = 0, frames = int.Parse(words[2]); i < frames; i++)
                 {
-                    player.transform.position += player.transform.rotation * Vector3.forward * (Number(words[1]) * Frame);
+                    player.transform.position += player.transform.rotation * Vector3.forward * step;
                     Run(1);
                 }
                 break;

@@ -11,16 +11,10 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = new Version(Version);
-        }
+        // Only the name is read: it names the plug-in's logger.
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
 
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -28,14 +22,8 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        // Nothing here loads dependencies, so they are not kept.
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo
