@@ -152,13 +152,13 @@ public class ClothPhysics : MonoBehaviour
         fresh = true;
     }
 
-    private void LateUpdate()
+    private void Update()
     {
-        float dt = Time.deltaTime;
-        if (dt <= 0f) return;
+        if (Time.deltaTime <= 0f) return;
 
-        // Bones are reset to their rest pose before reading targets; without this the previous
-        // frame's simulated rotation would feed back into the animation target and accumulate.
+        // Bones are reset to their rest pose before the animator writes this frame's pose; without
+        // this the previous frame's simulated rotation of a bone it leaves alone would feed back
+        // into the animation target and accumulate.
         foreach (Chain chain in chains)
         {
             for (int i = 0; i < chain.t.Length; i++)
@@ -167,6 +167,12 @@ public class ClothPhysics : MonoBehaviour
                 chain.t[i].localPosition = chain.restPos[i];
             }
         }
+    }
+
+    private void LateUpdate()
+    {
+        float dt = Time.deltaTime;
+        if (dt <= 0f) return;
 
         foreach (Chain chain in chains)
         {

@@ -15,6 +15,7 @@ public class PaletteSwap : MonoBehaviour
     private int index;
     private PlayerControllerB owner;
     private readonly List<Family> families = new List<Family>();
+    private readonly List<Material> copies = new List<Material>();
 
     public static void AttachTo(GameObject model, string prefab, PlayerControllerB owner)
     {
@@ -25,8 +26,11 @@ public class PaletteSwap : MonoBehaviour
         // At least two body palettes are needed for cycling to mean anything.
         if (body.tex.Length < 2) return;
 
+        var copies = new List<Material>();
         foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
         {
+            // Reading materials makes the renderer's own copies, destroyed with this component.
+            copies.AddRange(renderer.materials);
             foreach (Material mat in renderer.materials)
             {
                 // Outline materials are left untouched.
@@ -43,6 +47,7 @@ public class PaletteSwap : MonoBehaviour
         swap.prefab = prefab;
         swap.owner = owner;
         swap.count = body.tex.Length;
+        swap.copies.AddRange(copies);
         swap.families.Add(body);
         if (alt.tex.Length != 0 && alt.mats.Count > 0)
             swap.families.Add(alt);
@@ -97,6 +102,12 @@ public class PaletteSwap : MonoBehaviour
 
         Apply(index + step);
         Plugin.Log.LogInfo($"{prefab}: colour {index + 1}/{count}");
+    }
+
+    private void OnDestroy()
+    {
+        foreach (Material mat in copies)
+            Destroy(mat);
     }
 
     private class Family

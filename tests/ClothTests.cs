@@ -21,6 +21,29 @@ public class ClothTests
     }
 
     [Fact]
+    public void TheCoatFollowsItsAnimatedPose()
+    {
+        using var world = new World();
+        GameObject model = world.Wear("Jotaro Kujo");
+        Transform root = world.Bone("coat_l_01"), tip = world.Bone("coat_l_03");
+        World.Frames(2);
+        Vector3 rest = model.transform.InverseTransformPoint(tip.position);
+        model.AddComponent<Animation>().bone = root;
+        World.Frames(120);
+        // Swung 30 degrees, the tip of the 0.6 m tail moves about 0.3 from rest.
+        Assert.True(Vector3.Distance(rest, model.transform.InverseTransformPoint(tip.position)) > 0.08f);
+    }
+
+    /// <summary>Writes a bone's pose each frame after Update and before the cloth reads it, as an
+    /// animator does.</summary>
+    private class Animation : MonoBehaviour
+    {
+        public Transform bone;
+
+        private void LateUpdate() => bone.localRotation = Quaternion.Euler(30f, 0f, 0f);
+    }
+
+    [Fact]
     public void AThighPosedIntoTheCoatPushesTheTailOutOfItsCapsule()
     {
         using var world = new World();
