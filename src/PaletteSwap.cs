@@ -15,7 +15,7 @@ public class PaletteSwap : MonoBehaviour
     private int index;
     private PlayerControllerB owner;
     private readonly List<Family> families = new List<Family>();
-    private readonly List<Material> copies = new List<Material>();
+    private List<Material> copies;
 
     public static void AttachTo(GameObject model, string prefab, PlayerControllerB owner)
     {
@@ -29,10 +29,11 @@ public class PaletteSwap : MonoBehaviour
         var copies = new List<Material>();
         foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
         {
-            // Reading materials makes the renderer's own copies, destroyed with this component.
-            copies.AddRange(renderer.materials);
             foreach (Material mat in renderer.materials)
             {
+                // Reading materials makes the renderer's own copies, destroyed with this component.
+                copies.Add(mat);
+
                 // Outline materials are left untouched.
                 if (mat.name.Contains("_Outline")) continue;
 
@@ -47,7 +48,7 @@ public class PaletteSwap : MonoBehaviour
         swap.prefab = prefab;
         swap.owner = owner;
         swap.count = body.tex.Length;
-        swap.copies.AddRange(copies);
+        swap.copies = copies;
         swap.families.Add(body);
         if (alt.tex.Length != 0 && alt.mats.Count > 0)
             swap.families.Add(alt);
