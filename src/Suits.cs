@@ -250,10 +250,9 @@ namespace PritaRio
                     Vector3 armAxis = BoneAxis(b, bind, index);
                     // This is world up expressed in the body bone's rest space.
                     Vector3 up = (Quaternion.Inverse(toBody.rotation) * Vector3.up).normalized;
-                    var shrug = new Shrug { clav = clav, arm = b, clavRest = clavRest,
+                    shrugs.Add(new Shrug { clav = clav, arm = b, clavRest = clavRest,
                         armAxis = armAxis, up = up,
-                        lift = Vector3.Cross((Vector3.ProjectOnPlane(clavRest * armRest * armAxis, up)).normalized, up).normalized };
-                    shrugs.Add(shrug);
+                        lift = Vector3.Cross(Vector3.ProjectOnPlane(clavRest * armRest * armAxis, up).normalized, up).normalized });
                 }
 
                 foreach (Transform h in bones)
@@ -308,7 +307,7 @@ namespace PritaRio
                 if (!index.TryGetValue(c, out int j) || c.name.Contains("twist")) continue;
                 // The translation column gives the child's rest offset from this bone. An offset
                 // of almost zero length gives no direction, so the next child is tried.
-                Vector3 v = (Vector3)(bind[index[b]] * bind[j].inverse).GetColumn(3);
+                Vector3 v = (bind[index[b]] * bind[j].inverse).GetColumn(3);
                 if (v.sqrMagnitude > 1e-8f) return v.normalized;
             }
             // Used when no skinned non-twist child has a usable offset.
