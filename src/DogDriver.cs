@@ -68,15 +68,15 @@ namespace PritaRio
                 }
             }
 
-            Transform M(string n) => mine.TryGetValue(n, out Transform t) ? t : null;
-            Transform A(string n) => assetBones.TryGetValue(n, out Transform t) ? t : null;
-            pelvis = M("pelvis"); neck = M("neck_01"); head = M("head");
-            thigh = M("thigh_l"); calf = M("calf_l");
+            Transform MyBone(string n) => mine.TryGetValue(n, out Transform t) ? t : null;
+            Transform AssetBone(string n) => assetBones.TryGetValue(n, out Transform t) ? t : null;
+            pelvis = MyBone("pelvis"); neck = MyBone("neck_01"); head = MyBone("head");
+            thigh = MyBone("thigh_l"); calf = MyBone("calf_l");
             Transform root = asset.transform;
-            Transform asPelvis = A("pelvis"), asHead = A("neck_01") ?? A("head");
+            Transform assetPelvis = AssetBone("pelvis"), assetHead = AssetBone("neck_01") ?? AssetBone("head");
             // Without these bones the pose cannot be scaled or aligned, so the component turns
             // itself off.
-            if (pelvis == null || asPelvis == null || asHead == null || thigh == null || calf == null)
+            if (pelvis == null || assetPelvis == null || assetHead == null || thigh == null || calf == null)
             {
                 Plugin.Log.LogWarning("DogDriver on " + name + ": missing bones, not driven");
                 enabled = false;
@@ -85,12 +85,12 @@ namespace PritaRio
 
             // Horizontal pelvis-to-neck direction in asset space; the Y part is dropped so the
             // alignment only yaws the body to face +Z.
-            Vector3 spine = root.InverseTransformPoint(asHead.position) - root.InverseTransformPoint(asPelvis.position);
+            Vector3 spine = root.InverseTransformPoint(assetHead.position) - root.InverseTransformPoint(assetPelvis.position);
             spine.y = 0f;
             Quaternion align = Quaternion.FromToRotation(spine.normalized, Vector3.forward);
-            pelvisOffset = align * root.InverseTransformPoint(asPelvis.position);
-            pelvisRot = align * (Quaternion.Inverse(root.rotation) * asPelvis.rotation);
-            thighLen = Vector3.Distance(root.InverseTransformPoint(A("thigh_l").position), root.InverseTransformPoint(A("calf_l").position));
+            pelvisOffset = align * root.InverseTransformPoint(assetPelvis.position);
+            pelvisRot = align * (Quaternion.Inverse(root.rotation) * assetPelvis.rotation);
+            thighLen = Vector3.Distance(root.InverseTransformPoint(AssetBone("thigh_l").position), root.InverseTransformPoint(AssetBone("calf_l").position));
 
             // Diagonal pairs share a phase (front-left with hind-right, front-right with
             // hind-left), which gives a trot.
@@ -102,8 +102,8 @@ namespace PritaRio
 
             void AddLeg(string u, string l, string f, float ph, bool front)
             {
-                Transform up = M(u);
-                if (up != null) legs.Add(new Leg { upper = up, lower = M(l), foot = M(f), phase = ph, front = front });
+                Transform up = MyBone(u);
+                if (up != null) legs.Add(new Leg { upper = up, lower = MyBone(l), foot = MyBone(f), phase = ph, front = front });
             }
         }
 

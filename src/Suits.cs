@@ -151,9 +151,9 @@ namespace PritaRio
             found.Add(primary);
             for (int c = 1; ; c++)
             {
-                Texture2D d = bundle.LoadAsset<Texture2D>(prefab + "_" + family + "_c" + c);
-                if (d == null) break;
-                found.Add(d);
+                Texture2D variant = bundle.LoadAsset<Texture2D>(prefab + "_" + family + "_c" + c);
+                if (variant == null) break;
+                found.Add(variant);
             }
             return found.ToArray();
         }
