@@ -127,7 +127,7 @@ public class ClothPhysics : MonoBehaviour
                 {
                     Capsule cap = capsules[c];
                     float reach = cap.radius * scale + chainRadius;
-                    if (reach <= 1e-06f) continue;
+                    if (reach <= 1e-6f) continue;
 
                     float dist = Mathf.Min(
                         DistToSeg(chain.t[i].position, cap.a.position, cap.b.position),
@@ -274,7 +274,7 @@ public class ClothPhysics : MonoBehaviour
 
             // A zero-length bone is collapsed onto its parent, since there is no direction to
             // keep.
-            if (length < 1e-06f)
+            if (length < 1e-6f)
             {
                 c.pos[i] = c.pos[i - 1];
                 continue;
@@ -302,14 +302,14 @@ public class ClothPhysics : MonoBehaviour
                     Capsule cap = capsules[s];
                     Vector3 a = cap.a.position;
                     Vector3 axis = cap.b.position - a;
-                    float t = Mathf.Clamp01(Vector3.Dot(c.pos[i] - a, axis) / Mathf.Max(axis.sqrMagnitude, 1e-08f));
+                    float t = Mathf.Clamp01(Vector3.Dot(c.pos[i] - a, axis) / Mathf.Max(axis.sqrMagnitude, 1e-8f));
                     Vector3 closest = a + axis * t;
                     Vector3 offset = c.pos[i] - closest;
                     float reach = (cap.radius * scale + chainRadius) * (1f - c.give[i, s]);
                     float dist = offset.magnitude;
                     if (dist >= reach) continue;
 
-                    c.pos[i] = dist > 1e-06f
+                    c.pos[i] = dist > 1e-6f
                         ? closest + offset * (reach / dist)
                         : closest + (goal - closest).normalized * reach;
                     // After each push-out the length to the parent is restored, so collision can
@@ -334,7 +334,7 @@ public class ClothPhysics : MonoBehaviour
                     Vector3 offset = onBone - onCapsule;
                     float reach = (cap.radius * scale + chainRadius) * (1f - c.give[i, s]);
                     float dist = offset.magnitude;
-                    if (dist >= reach || dist < 1e-06f) continue;
+                    if (dist >= reach || dist < 1e-6f) continue;
 
                     float push = Mathf.Min((reach - dist) / along, length * 0.5f);
                     c.pos[i] = end + offset * (push / dist);
@@ -347,7 +347,7 @@ public class ClothPhysics : MonoBehaviour
     private static float DistToSeg(Vector3 p, Vector3 a, Vector3 b)
     {
         Vector3 ab = b - a;
-        float t = Mathf.Clamp01(Vector3.Dot(p - a, ab) / Mathf.Max(ab.sqrMagnitude, 1e-08f));
+        float t = Mathf.Clamp01(Vector3.Dot(p - a, ab) / Mathf.Max(ab.sqrMagnitude, 1e-8f));
         return Vector3.Distance(p, a + ab * t);
     }
 
@@ -407,7 +407,7 @@ public class ClothPhysics : MonoBehaviour
             float rest = Vector3.Distance(goalA, goalB);
             Vector3 delta = b.pos[i] - a.pos[i];
             float dist = delta.magnitude;
-            if (dist < 1e-06f) continue;
+            if (dist < 1e-6f) continue;
 
             // Each linked chain moves a quarter of the distance error per call, half in all, so
             // links soften rather than snap.
